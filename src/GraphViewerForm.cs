@@ -77,6 +77,17 @@ namespace GraphViewer
 			
 		}
 
+		[STAThread]
+		static void Main(string[] args)
+		{
+			GraphViewerForm form = new GraphViewerForm();
+			if(args.Length>0)
+			{
+				form.LoadGraph(args[0]);
+			}
+			Application.Run(form);
+		}
+
 		public void LoadGraph(string file)
 		{
 			try
@@ -95,8 +106,8 @@ namespace GraphViewer
 				FileStream fs = File.Open(file,FileMode.Open,FileAccess.Read,FileShare.ReadWrite);
 				StreamReader sr = new StreamReader(fs);
 
-				_zdc.GraphPane.Title = readLine(sr);
-				_zdc.GraphPane.PaneBorder.IsVisible = false;
+				_zdc.GraphPane.Title.Text = readLine(sr);
+				_zdc.GraphPane.Border.IsVisible = false;
 
 				string temp = readLine(sr);
 				string[] temps;
@@ -113,31 +124,31 @@ namespace GraphViewer
 					temps = temp.Split();
 				}
 
-				_zdc.GraphPane.XAxis.Title = temps[0].Replace("_"," ");
+				_zdc.GraphPane.XAxis.Title.Text = temps[0].Replace("_"," ");
 				if(temps.Length>=3)
 				{
-					_zdc.GraphPane.XAxis.Min = readDouble(temps[1]);
-					_zdc.GraphPane.XAxis.Max = readDouble(temps[2]);
+					_zdc.GraphPane.XAxis.Scale.Min = readDouble(temps[1]);
+					_zdc.GraphPane.XAxis.Scale.Max = readDouble(temps[2]);
 				}
 				// Reversal needs exactly four tokens, so an axis can only be reversed when a range
 				// is also given.
 				if(temps.Length==4&&temps[3].ToLower()=="r")
 				{
-					_zdc.GraphPane.XAxis.IsReverse = true;
+					_zdc.GraphPane.XAxis.Scale.IsReverse = true;
 				}
 				temps = readLine(sr).Split();
-				_zdc.GraphPane.YAxis.Title = temps[0].Replace("_"," ");
+				_zdc.GraphPane.YAxis.Title.Text = temps[0].Replace("_"," ");
 				// The Y range is applied only with exactly three tokens, unlike X which accepts
 				// three or more, so a reversed Y axis keeps its automatic range.
 				if(temps.Length==3)
 				{
-					_zdc.GraphPane.YAxis.Min = readDouble(temps[1]);
-					_zdc.GraphPane.YAxis.Max = readDouble(temps[2]);
+					_zdc.GraphPane.YAxis.Scale.Min = readDouble(temps[1]);
+					_zdc.GraphPane.YAxis.Scale.Max = readDouble(temps[2]);
 				}
 				
 				if(temps.Length==4 && temps[3].ToLower()=="r")
 				{
-					_zdc.GraphPane.YAxis.IsReverse = true;
+					_zdc.GraphPane.YAxis.Scale.IsReverse = true;
 				}
 
 				// Series blocks repeat until end of file or the first blank line; each header is
@@ -164,7 +175,7 @@ namespace GraphViewer
 						}
 						// The reference line spans the current X axis Min and Max, so it only
 						// matches the drawn range when the X line gave explicit limits before it.
-						LineItem line = _zdc.GraphPane.AddCurve(title, new double[]{_zdc.GraphPane.XAxis.Min,_zdc.GraphPane.XAxis.Max},
+						LineItem line = _zdc.GraphPane.AddCurve(title, new double[]{_zdc.GraphPane.XAxis.Scale.Min,_zdc.GraphPane.XAxis.Scale.Max},
 							new double[]{y2,y2}, col, SymbolType.None);
 						line.Line.Width = 3;
 					}
@@ -228,8 +239,8 @@ namespace GraphViewer
 						if(erro)
 						{
 							ErrorBarItem eB = _zdc.GraphPane.AddErrorBar(title, x, yH, yL, col);
-							eB.IsLegendLabelVisible = false;
-							eB.ErrorBar.PenWidth = 2;
+							eB.Label.IsVisible = false;
+							eB.Bar.PenWidth = 2;
 						}
 						LineItem myCurve = null;
 						if(mark)
@@ -383,7 +394,7 @@ namespace GraphViewer
 		{
 			if(saveFileDialog.ShowDialog(this)==DialogResult.OK)
 			{
-				Bitmap image = _zdc.GraphPane.Image;
+				Bitmap image = _zdc.GraphPane.GetImage();
 				try
 				{
 					image.Save(saveFileDialog.FileName);
@@ -403,8 +414,8 @@ namespace GraphViewer
 		private void setTitle()
 		{
 			float w, h; 
-			w = _zdc.GraphPane.AxisRect.Width;
-			h = _zdc.GraphPane.AxisRect.Height;
+			w = _zdc.GraphPane.Chart.Rect.Width;
+			h = _zdc.GraphPane.Chart.Rect.Height;
 			if(w > h)
 			{
 				// Scales the plot area to an aspect ratio with the shorter side as 1, e.g. 600 by
