@@ -138,9 +138,7 @@ namespace GraphViewer
 				}
 				temps = readLine(sr).Split();
 				_zdc.GraphPane.YAxis.Title.Text = temps[0].Replace("_"," ");
-				// The Y range is applied only with exactly three tokens, unlike X which accepts
-				// three or more, so a reversed Y axis keeps its automatic range.
-				if(temps.Length==3)
+				if(temps.Length>=3)
 				{
 					_zdc.GraphPane.YAxis.Scale.Min = readDouble(temps[1]);
 					_zdc.GraphPane.YAxis.Scale.Max = readDouble(temps[2]);
@@ -181,9 +179,7 @@ namespace GraphViewer
 					}
 					else
 					{
-						// Error bars are only recognised when "errorbars" is the third and last
-						// token, so they cannot be combined with a custom colour or "mark".
-						bool erro = temps.Length==3&&temps[2].ToLower()=="errorbars";
+						bool erro = temps.Length>2&&temps[2].ToLower()=="errorbars";
 						int pts = readInt(temps[1]);
 						bool mark = temps.Length>2&&temps[2].ToLower()=="mark";
 						Color col = getColor(_zdc.GraphPane.CurveList.Count);
@@ -270,8 +266,8 @@ namespace GraphViewer
 				FileInfo fi = new FileInfo(_filename);
 				// Pointing the watcher at this file makes every save of it call LoadGraph again,
 				// which rebuilds the whole control.
-				fileSystemWatcher.Path = fi.Directory.FullName;
 				fileSystemWatcher.Filter = fi.Name;
+				fileSystemWatcher.Path = fi.Directory.FullName;
 				
 				this.Invalidate();
 			}
@@ -429,9 +425,8 @@ namespace GraphViewer
 				w /= w;
 			}
 
-			// Takes only the text after the last backslash, so the title shows the file name
-			// without its folder.
-			string name = _filename.Substring(_filename.LastIndexOf("\\")+1);
+			// Takes only the file name, so the title shows it without its folder.
+			string name = Path.GetFileName(_filename);
 			Text = string.Format("{4} {0} x {1} ({2}:{3})",_zdc.Width,_zdc.Height, w, h, name);
 
 		}
