@@ -410,6 +410,7 @@ namespace GraphViewer
 		private void setTitle()
 		{
 			float w, h; 
+			_zdc.AxisChange();
 			w = _zdc.GraphPane.Chart.Rect.Width;
 			h = _zdc.GraphPane.Chart.Rect.Height;
 			if(w > h)
