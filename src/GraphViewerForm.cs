@@ -90,9 +90,12 @@ namespace GraphViewer
 
 		public void LoadGraph(string file)
 		{
+			StreamReader sr = null;
 			try
 			{
 				Controls.Clear();
+				if(_zdc!=null)
+					_zdc.Dispose();
 				_filename = file;
 				_zdc = new ZedGraphControl();
 
@@ -104,7 +107,7 @@ namespace GraphViewer
 				// Opened with ReadWrite sharing so the file can still be read while another
 				// program holds it open for writing.
 				FileStream fs = File.Open(file,FileMode.Open,FileAccess.Read,FileShare.ReadWrite);
-				StreamReader sr = new StreamReader(fs);
+				sr = new StreamReader(fs);
 
 				_zdc.GraphPane.Title.Text = readLine(sr);
 				_zdc.GraphPane.Border.IsVisible = false;
@@ -273,6 +276,8 @@ namespace GraphViewer
 			}
 			catch(Exception e)
 			{
+				if(sr!=null)
+					sr.Close();
 				showException(e.Message);
 			}
 		}
