@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using ZedGraph;
 using System.IO;
+using System.Drawing.Imaging;
 
 namespace GraphViewer
 {
@@ -398,7 +399,15 @@ namespace GraphViewer
 				Bitmap image = _zdc.GraphPane.GetImage();
 				try
 				{
-					image.Save(saveFileDialog.FileName);
+					string ext = Path.GetExtension(saveFileDialog.FileName).ToLower();
+					ImageFormat format = ImageFormat.Png;
+					if(ext==".jpg"||ext==".jpeg")
+						format = ImageFormat.Jpeg;
+					else if(ext==".bmp")
+						format = ImageFormat.Bmp;
+					else if(ext==".tif"||ext==".tiff")
+						format = ImageFormat.Tiff;
+					image.Save(saveFileDialog.FileName, format);
 				}
 				catch
 				{
