@@ -216,6 +216,8 @@ namespace GraphViewer
 							}
 							catch
 							{
+								if(sr.Peek()>-1)
+									throw;
 								break;
 							}
 						}
@@ -227,13 +229,15 @@ namespace GraphViewer
 							//hack for the irritating "Max must be >= Min" error from ZedGraph.
 							p++;
 						}
-						// Rows not read, because of early end of file or a bad number, repeat the
-						// last good point, so all arrays keep the declared length pts. With pts 5
-						// and 3 rows read, x[3] and x[4] both equal x[2].
+						// Rows not read, because the file ends early or its last row is cut short,
+						// repeat the last good point, so all arrays keep the declared length pts.
+						// With pts 5 and 3 rows read, x[3] and x[4] both equal x[2].
 						while(p<pts)
 						{
 							x[p] = x[p-1];
 							y[p] = y[p-1];
+							yL[p] = yL[p-1];
+							yH[p] = yH[p-1];
 							p++;
 						}
 						if(erro)

@@ -196,9 +196,8 @@ public class GraphViewerFormTests : IDisposable
 	[Fact]
 	public void ShortSeriesRepeatTheirLastGoodPoint()
 	{
-		GraphPane pane = load("T\nX\nY\nA 3\n1 2\nbad 3\nB 3\n5 6\n");
+		GraphPane pane = load("T\nX\nY\nA 3\n1 2\n3 x\n");
 		assertPoints(pane.CurveList[0], 1, 2, 1, 2, 1, 2);
-		assertPoints(pane.CurveList[1], 5, 6, 5, 6, 5, 6);
 	}
 
 	[Fact]
