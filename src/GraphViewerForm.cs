@@ -14,7 +14,7 @@ namespace GraphViewer
 																				Color.Magenta, Color.Cyan, Color.Orange,
 																				Color.Purple, Color.Yellow, Color.Violet };
 		private static readonly SymbolType[] SYMBOLS = new SymbolType[] { SymbolType.Square, SymbolType.Circle, SymbolType.Triangle,
-																			SymbolType.Diamond, SymbolType.TriangleDown, SymbolType.None };
+																			SymbolType.Diamond, SymbolType.TriangleDown, SymbolType.Plus };
 		private ZedGraph.ZedGraphControl _zdc;
 		private string _filename;
 		private Random _rand;

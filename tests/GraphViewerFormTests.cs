@@ -205,6 +205,6 @@ public class GraphViewerFormTests : IDisposable
 	{
 		GraphPane pane = load("T\nX\nY\n" + string.Concat(Enumerable.Repeat("S 1 mark\n1 1\n", 14)));
 		Assert.All(pane.CurveList.Skip(9), c => Assert.Equal(255, c.Color.A));
-		Assert.All(pane.CurveList.Skip(6), c => Assert.NotEqual(SymbolType.None, ((LineItem)c).Symbol.Type));
+		Assert.All(pane.CurveList.Skip(5), c => Assert.NotEqual(SymbolType.None, ((LineItem)c).Symbol.Type));
 	}
 }
