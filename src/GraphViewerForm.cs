@@ -183,7 +183,7 @@ namespace GraphViewer
 					}
 					else
 					{
-						bool erro = temps.Length>2&&temps[2].ToLower()=="errorbars";
+						bool errorBars = temps.Length>2&&temps[2].ToLower()=="errorbars";
 						int pts = readInt(temps[1]);
 						bool mark = temps.Length>2&&temps[2].ToLower()=="mark";
 						Color col = getColor(_zdc.GraphPane.CurveList.Count);
@@ -207,7 +207,7 @@ namespace GraphViewer
 								temps = readLine(sr).Split();
 								x[p]  = readDouble(temps[0]);
 								y[p] = readDouble(temps[1]);
-								if(erro)
+								if(errorBars)
 								{
 									double err = readDouble(temps[2]);
 									yL[p] = y[p] - err;
@@ -240,7 +240,7 @@ namespace GraphViewer
 							yH[p] = yH[p-1];
 							p++;
 						}
-						if(erro)
+						if(errorBars)
 						{
 							ErrorBarItem eB = _zdc.GraphPane.AddErrorBar(title, x, yH, yL, col);
 							eB.Label.IsVisible = false;
